@@ -1,0 +1,6 @@
+namespace DorteTix
+{
+    public class LibraryMarker
+    {
+    }
+}
