@@ -182,6 +182,12 @@ namespace BelveDex
     {
         public static readonly List<Bonjour> sBonjours = new List<Bonjour>(new List<Bonjour>());
 
+        public Bonjour(String serviceType)
+        {
+            _serviceType = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(serviceType);
+            return;
+        }
+
         public IntPtr ServiceType()
         {
             return (_serviceType);
