@@ -17,7 +17,8 @@ namespace BelveDex.Tests
         // NAME's TXT strings as the daemon lists them, sorted, or null once it does not list NAME
         private static String Txt(String name)
         {
-            ProcessStartInfo info = new ProcessStartInfo("avahi-browse", "-rtp " + Type);
+            // avahi-browse -rt can wait for good on a service withdrawn while it resolves: timeout ends it
+            ProcessStartInfo info = new ProcessStartInfo("timeout", "2 avahi-browse -rtp " + Type);
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             using (Process browse = Process.Start(info))
