@@ -78,26 +78,31 @@ namespace BelveDex
             if (_unmanagedName != IntPtr.Zero)
             {
                 System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)_unmanagedName);
+                _unmanagedName = IntPtr.Zero;
             }
 
             if (_unmanagedType != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal((IntPtr)_unmanagedType);
+                _unmanagedType = IntPtr.Zero;
             }
 
             if (_unmanagedDomain != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal((IntPtr)_unmanagedDomain);
+                _unmanagedDomain = IntPtr.Zero;
             }
 
             if (_sdRef != IntPtr.Zero)
             {
                 NativeMethods.free((void*)_sdRef);
+                _sdRef = IntPtr.Zero;
             }
 
             if (_rdRef != IntPtr.Zero)
             {
                 NativeMethods.free((void*)_rdRef);
+                _rdRef = IntPtr.Zero;
             }
         }
         #endregion
@@ -226,6 +231,7 @@ namespace BelveDex
         private void CleanupUnmanagedResources()
         {
             if (_serviceType != IntPtr.Zero) System.Runtime.InteropServices.Marshal.FreeHGlobal((System.IntPtr)_serviceType);
+            _serviceType = IntPtr.Zero;
         }
         #endregion
 
@@ -310,6 +316,7 @@ namespace BelveDex
         private void CleanupUnmanagedResources()
         {
             if (_txtRecord != null) NativeMethods.free((void*)_txtRecord);
+            _txtRecord = null;
         }
         #endregion
 
@@ -330,6 +337,7 @@ namespace BelveDex
             if (_txtRecord != null)
             {
                 NativeMethods.free((void*)_txtRecord);
+                _txtRecord = null;
             }
             txtRecord = _GenerateTxtRecordBytes(txtRecordDictionary);
             _txtRecordLength = txtRecord.Length;

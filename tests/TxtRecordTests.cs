@@ -32,5 +32,29 @@ namespace BelveDex.Tests
                 Assert.Equal("\u0003a=b", Record(server));
             }
         }
+
+        // a dictionary that the record can't be built from, and a second Dispose, free nothing twice
+        [Fact]
+        public void FailedRecordAndSecondDisposeFreeEachBufferOnce()
+        {
+            Dictionary<String, Object> bad = new Dictionary<String, Object> { { "a", null } };
+            Service service = new Service(IntPtr.Zero, IntPtr.Zero, "belvedex", "_bdx._tcp", "local.");
+
+            Assert.Throws<NullReferenceException>(() => new BonjourServer("_bdx._tcp", bad));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            BonjourServer server = new BonjourServer("_bdx._tcp", new Dictionary<String, Object>());
+            Assert.Throws<NullReferenceException>(() => server.UpdateTXTRecord(bad));
+            Assert.True(server.txtRecord() == null);
+            Assert.True(server.UpdateTXTRecord(new Dictionary<String, Object>()));
+            server.Dispose();
+            Assert.True(server.txtRecord() == null);
+            server.Dispose();
+
+            service.UnmanagedName();
+            service.Dispose();
+            service.Dispose();
+        }
     }
 }
