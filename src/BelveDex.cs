@@ -77,19 +77,19 @@ namespace BelveDex
 
             if (_unmanagedName != IntPtr.Zero)
             {
-                System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)_unmanagedName);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(_unmanagedName);
                 _unmanagedName = IntPtr.Zero;
             }
 
             if (_unmanagedType != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal((IntPtr)_unmanagedType);
+                Marshal.FreeHGlobal(_unmanagedType);
                 _unmanagedType = IntPtr.Zero;
             }
 
             if (_unmanagedDomain != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal((IntPtr)_unmanagedDomain);
+                Marshal.FreeHGlobal(_unmanagedDomain);
                 _unmanagedDomain = IntPtr.Zero;
             }
 
@@ -230,7 +230,7 @@ namespace BelveDex
 
         private void CleanupUnmanagedResources()
         {
-            if (_serviceType != IntPtr.Zero) System.Runtime.InteropServices.Marshal.FreeHGlobal((System.IntPtr)_serviceType);
+            if (_serviceType != IntPtr.Zero) System.Runtime.InteropServices.Marshal.FreeHGlobal(_serviceType);
             _serviceType = IntPtr.Zero;
         }
         #endregion
@@ -315,7 +315,7 @@ namespace BelveDex
 
         private void CleanupUnmanagedResources()
         {
-            if (_txtRecord != null) NativeMethods.free((void*)_txtRecord);
+            if (_txtRecord != null) NativeMethods.free(_txtRecord);
             _txtRecord = null;
         }
         #endregion
@@ -336,7 +336,7 @@ namespace BelveDex
             // First free the old TXT record
             if (_txtRecord != null)
             {
-                NativeMethods.free((void*)_txtRecord);
+                NativeMethods.free(_txtRecord);
                 _txtRecord = null;
             }
             txtRecord = _GenerateTxtRecordBytes(txtRecordDictionary);
@@ -354,9 +354,9 @@ namespace BelveDex
             {
                 for (ii = 0; ii < _publishedServices.Count; ii++)
                 {
-                    service = (Service)_publishedServices[ii];
+                    service = _publishedServices[ii];
                     sdErr = NativeMethods.DNSServiceUpdateRecord(*(IntPtr*)service.ServiceRef(),    IntPtr.Zero,        //	For simplicity, we just work with the default record created by DNSServiceRegister
-                        (UInt32)0,
+                        0,
                         (ushort)_txtRecordLength, _txtRecord,
                         0);
                     if (sdErr != 0)
@@ -391,7 +391,7 @@ namespace BelveDex
 
             while (_publishedServices.Count > 0)
             {
-                service = (Service)_publishedServices[0];
+                service = _publishedServices[0];
 
                 error = NativeMethods.DNSServiceRemoveRecord(*(IntPtr*)service.ServiceRef(), *(IntPtr*)service.RecordRef(), 0);
                 if (error != 0)
