@@ -139,8 +139,7 @@ namespace BelveDex
         {
             if (_unmanagedName == IntPtr.Zero)
             {
-                IntPtr ptr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(_serviceName);
-                _unmanagedName = ptr;
+                _unmanagedName = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(_serviceName);
             }
             return (_unmanagedName);
         }
@@ -149,8 +148,7 @@ namespace BelveDex
         {
             if (_unmanagedType == IntPtr.Zero)
             {
-                IntPtr ptr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(_serviceType);
-                _unmanagedType = ptr;
+                _unmanagedType = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(_serviceType);
             }
             return (_unmanagedType);
         }
@@ -160,8 +158,7 @@ namespace BelveDex
         {
             if (_unmanagedDomain == IntPtr.Zero)
             {
-                IntPtr ptr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(_replyDomain);
-                _unmanagedDomain = ptr;
+                _unmanagedDomain = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(_replyDomain);
             }
             return (_unmanagedDomain);
         }
@@ -261,8 +258,7 @@ namespace BelveDex
                 txtRecord = _GenerateTxtRecordBytes(txtRecordDictionary);
                 _txtRecordLength = txtRecord.Length;
                 _txtRecord = (Byte*)NativeMethods.calloc((UIntPtr)(uint)_txtRecordLength, (UIntPtr)1u);
-                IntPtr ptr = (IntPtr)_txtRecord;
-                System.Runtime.InteropServices.Marshal.Copy(txtRecord, 0, ptr, _txtRecordLength);
+                System.Runtime.InteropServices.Marshal.Copy(txtRecord, 0, (IntPtr)_txtRecord, _txtRecordLength);
                 success = true;
             }
             finally
@@ -328,7 +324,6 @@ namespace BelveDex
             int ii;
             int sdErr;
             byte[] txtRecord = null;
-            Object[] objParams;
             int anySdErr = 0;
             bool retval;
             Service service = null;
@@ -342,8 +337,7 @@ namespace BelveDex
             txtRecord = _GenerateTxtRecordBytes(txtRecordDictionary);
             _txtRecordLength = txtRecord.Length;
             _txtRecord = (Byte*)NativeMethods.calloc((UIntPtr)(uint)_txtRecordLength, (UIntPtr)1u);
-            IntPtr ptr = (IntPtr)_txtRecord;
-            System.Runtime.InteropServices.Marshal.Copy(txtRecord, 0, ptr, _txtRecordLength);
+            System.Runtime.InteropServices.Marshal.Copy(txtRecord, 0, (IntPtr)_txtRecord, _txtRecordLength);
 
             // tell any existing published services to refresh their TXT records
             if ((_publishedServices == null) || (_publishedServices.Count == 0))
@@ -361,17 +355,12 @@ namespace BelveDex
                         0);
                     if (sdErr != 0)
                     {
-                        objParams = new Object[2];
-                        objParams[0] = ii;
-                        objParams[1] = sdErr;
-                        SMUtilities.SMLogging.Log("Error updating {0}th txt record: {1:X4}", objParams);
+                        SMUtilities.SMLogging.Log("Error updating {0}th txt record: {1:X4}", new Object[] { ii, sdErr });
                         anySdErr = sdErr;
                     }
                     else
                     {
-                        objParams = new Object[1];
-                        objParams[0] = ii;
-                        SMUtilities.SMLogging.Log("Updated {0}th txt record", objParams);
+                        SMUtilities.SMLogging.Log("Updated {0}th txt record", new Object[] { ii });
                     }
 
                 }
@@ -384,7 +373,6 @@ namespace BelveDex
         {
             int error;
             Service service = null;
-            Object[] objParams;
             // now stop publishing all the services
 
             if ((_publishedServices == null) || (_publishedServices.Count == 0))      return;
@@ -396,16 +384,14 @@ namespace BelveDex
                 error = NativeMethods.DNSServiceRemoveRecord(*(IntPtr*)service.ServiceRef(), *(IntPtr*)service.RecordRef(), 0);
                 if (error != 0)
                 {
-                    objParams = new Object[0];
-                    SMUtilities.SMLogging.Log("BelveDex: DNSServiceRemoveRecord failed: " + error, objParams);
+                    SMUtilities.SMLogging.Log("BelveDex: DNSServiceRemoveRecord failed: " + error, new Object[0]);
                 }
 
                 NativeMethods.DNSServiceRefDeallocate(*(IntPtr*)service.ServiceRef());
 
                 _publishedServices.RemoveAt(0);
             }
-            objParams = new Object[0];
-            SMUtilities.SMLogging.Log("BelveDex: stopped published services", objParams);
+            SMUtilities.SMLogging.Log("BelveDex: stopped published services", new Object[0]);
         }
 
         public event ServicePublishedHandler ServicePublished;
@@ -461,7 +447,6 @@ namespace BelveDex
             byte[] txtRecordPart;
             string key = null;
             value = null;
-            Object[] objParams;
             string txtRecordPrefix = null;
             txtRecordPart = null;
             txtRecord = null;
@@ -492,10 +477,7 @@ namespace BelveDex
                 }
                 else
                 {
-                    objParams = new Object[2];
-                    objParams[0] = key;
-                    objParams[1] = value;
-                    SMUtilities.SMLogging.Log("value for '{0}' not supported: {1}", objParams);
+                    SMUtilities.SMLogging.Log("value for '{0}' not supported: {1}", new Object[] { key, value });
                     continue;
                 }
                 stream.WriteByte((byte)(txtRecordPart.Length + txtRecord.Length));
