@@ -396,27 +396,27 @@ namespace BelveDex
 
         public event ServicePublishedHandler ServicePublished;
 
-        protected void raise_ServicePublished(Service value0)
+        protected void raise_ServicePublished(Service service)
         {
             ServicePublishedHandler tmp = null;
 
             tmp = ServicePublished;
             if (tmp != null)
             {
-                tmp(value0);
+                tmp(service);
             }
         }
 
         public event ServicePublishFailedHandler ServicePublishFailed;
 
-        protected void raise_ServicePublishFailed(String value0)
+        protected void raise_ServicePublishFailed(String serviceType)
         {
             ServicePublishFailedHandler tmp=null;
 
             tmp = ServicePublishFailed;
             if (tmp != null)
             {
-                tmp(value0);
+                tmp(serviceType);
             }
         }
 
